@@ -1,0 +1,11 @@
+namespace Maps.Plugins.Manager
+{
+    public class ChamberOverviewJob : JobBase
+    {
+        public ChamberOverviewJob()
+        {
+            DisplayName = "Acquire Chamber Overview";
+            UsesMicroscope = true;
+        }
+    }
+}

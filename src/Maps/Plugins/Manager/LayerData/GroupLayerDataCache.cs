@@ -1,0 +1,60 @@
+using System;
+using System.ComponentModel;
+using System.Linq;
+using Maps.Common.Services;
+using Maps.Common.Services.ServiceContainer;
+using Maps.Plugins.Interfaces;
+
+namespace Maps.Plugins.Manager
+{
+    public class GroupLayerDataCache<T> : LayerDataCache<T> where T : class, INotifyPropertyChanged, new()
+    {
+        public GroupLayerDataCache(Guid pluginGuid, IServiceFactory serviceFactory) : base(pluginGuid, serviceFactory)
+        {
+        }
+
+        public GroupLayerDataCache(Guid pluginGuid) : base(pluginGuid)
+        {
+        }
+
+        protected override T GetParameters(ILayer layer, bool createIfNotExist)
+        {
+            lock (cache)
+            {
+                var desiredLayer = layer as ILayerGroup;
+                if (desiredLayer == null)
+                {
+                    return null;
+                }
+                // Do we have the data in our cache already?
+                if (!cache.Keys.Contains(desiredLayer))
+                {
+                    // Can we find the data in the project manager?
+                    var tmp = configProvider.GetLayerData<T>(pluginGuid, desiredLayer);
+                    if (tmp == null)
+                    {
+                        // Should we create it?
+                        if (createIfNotExist)
+                        {
+                            tmp = new T();
+                            lock (saveQueue)
+                            {
+                                if (!saveQueue.Keys.Contains(desiredLayer))
+                                {
+                                    saveQueue.Add(desiredLayer, tmp);
+                                }
+                            }
+                        }
+                        else
+                        {
+                            return null;
+                        }
+                    }
+                    cache.Add(desiredLayer, tmp);
+                    HandleCreatedParameters(desiredLayer);
+                }
+                return cache[desiredLayer];
+            }
+        }
+    }
+}
