@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.Interfaces.Services;
-using Maps.Common.Services.Configuration;
 using Maps.Common.Utils;
 
 namespace Maps.Plugins.Manager

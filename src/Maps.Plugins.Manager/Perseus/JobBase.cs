@@ -1,4 +1,5 @@
 using System.Runtime.Serialization;
+using Maps.Common.PerseusBase;
 using Rendario.Applications.Common.Services;
 using Maps.Plugins.Interfaces;
 
@@ -9,7 +10,7 @@ namespace Maps.Plugins.Manager
     /// </summary>
     [KnownType(typeof(Rendario.Applications.Perseus.Base.JobDescriptor))]
     [DataContract(IsReference = true)]
-    public abstract class JobBase : Rendario.Applications.Perseus.Base.JobDescriptor
+    public abstract class JobBase : Rendario.Applications.Perseus.Base.JobDescriptor, IJob
     {
         /// <summary>
         /// Default constructor. 

@@ -3,7 +3,7 @@ using System.Threading;
 
 using Maps.Common.PerseusBase;
 using Maps.Common;
-using Maps.Common.Compatibility;
+using Types = Rendario.Types;
 using Rendario.Applications.Common.Services;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.Manager.Properties;

@@ -1,0 +1,7 @@
+namespace Maps.Common.Services.ServiceContainer
+{
+    public interface IServiceFactory
+    {
+        T GetService<T>();
+    }
+}
