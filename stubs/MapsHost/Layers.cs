@@ -39,6 +39,14 @@ namespace MapsHost
         }
     }
 
+    public class LayerGroup : Layer, ILayerGroup
+    {
+    }
+
+    public class AnnotationLayer : Layer, IAnnotationLayer
+    {
+    }
+
     public class TileLayer : Layer, ITileLayer
     {
         public event EventHandler DragStarted;

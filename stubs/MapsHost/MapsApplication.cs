@@ -7,6 +7,7 @@ using Maps.Common.Services.LoggingService;
 using Maps.Common.Services.ServiceContainer;
 using Maps.Plugins.Interfaces.Services;
 using Maps.Plugins.Interfaces.Services.DialogService;
+using Rendario.Applications.Common.Services;
 
 namespace MapsHost
 {
@@ -21,6 +22,8 @@ namespace MapsHost
             {
                 { typeof(ILayersManagerService), LayersManager },
                 { typeof(IProjectManagerService), ProjectManager },
+                { typeof(IApplicationService), Application },
+                { typeof(IConfigurationProvider), Configuration },
                 { typeof(IDialogService), Dialogs },
                 { typeof(ILoggingService), logging },
                 { typeof(IPerformanceLoggingService), logging }
@@ -31,6 +34,10 @@ namespace MapsHost
         public LayersManagerService LayersManager { get; } = new LayersManagerService();
 
         public ProjectManagerService ProjectManager { get; } = new ProjectManagerService();
+
+        public ApplicationService Application { get; } = new ApplicationService();
+
+        public ConfigurationProvider Configuration { get; } = new ConfigurationProvider();
 
         public DialogService Dialogs { get; } = new DialogService();
 

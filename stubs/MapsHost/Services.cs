@@ -3,12 +3,16 @@
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.IO;
+using DataContractResolver = System.Runtime.Serialization.DataContractResolver;
+using Maps.Common.Utils;
 using Maps.Common.Services.LoggingService;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.Interfaces.Services;
 using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.ProgressDialog;
 using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.ProgressDialog.Contents;
 using Maps.Plugins.Interfaces.Services.DialogService;
+using Rendario.Applications.Common.Services;
 using Rendario.Applications.Common.Services.PerformanceLoggingService;
 
 namespace MapsHost
@@ -43,6 +47,77 @@ namespace MapsHost
         public void ChangeProject()
         {
             CurrentProjectChanged?.Invoke(this, EventArgs.Empty);
+        }
+    }
+
+    public class ApplicationService : IApplicationService
+    {
+        public event EventHandler CurrentProjectChanging;
+        public event EventHandler Closing;
+        public event EventHandler CurrentProjectWillBeSaved;
+
+        public void SaveProject()
+        {
+            CurrentProjectWillBeSaved?.Invoke(this, EventArgs.Empty);
+        }
+
+        public void ChangeProject()
+        {
+            CurrentProjectChanging?.Invoke(this, EventArgs.Empty);
+        }
+
+        public void Close()
+        {
+            Closing?.Invoke(this, EventArgs.Empty);
+        }
+    }
+
+    /// <summary>
+    /// Keeps the plugins' layer and project data in memory, serialized, keyed by plugin GUID and layer or data GUID.
+    /// </summary>
+    public class ConfigurationProvider : IConfigurationProvider
+    {
+        private readonly ConcurrentDictionary<(Guid, Guid), byte[]> store = new ConcurrentDictionary<(Guid, Guid), byte[]>();
+
+        public T GetLayerData<T>(Guid pluginGuid, ILayerPluginInfo layer, DataContractResolver resolver = null) where T : class
+        {
+            return Read<T>(pluginGuid, layer.Guid, resolver);
+        }
+
+        public void StoreLayerData(Guid pluginGuid, ILayerPluginInfo layer, object data)
+        {
+            StoreProjectData(pluginGuid, layer.Guid, data);
+        }
+
+        public void DeleteLayerData(Guid pluginGuid, ILayerPluginInfo layer)
+        {
+            DeleteProjectData(pluginGuid, layer.Guid);
+        }
+
+        public T GetProjectData<T>(Guid pluginGuid, Guid id)
+        {
+            return Read<T>(pluginGuid, id, null);
+        }
+
+        public void StoreProjectData(Guid pluginGuid, Guid id, object data)
+        {
+            using (var stream = new MemoryStream())
+            {
+                DataContractSerializer.Serialize(stream, data, throwExceptions: true);
+                store[(pluginGuid, id)] = stream.ToArray();
+            }
+        }
+
+        public void DeleteProjectData(Guid pluginGuid, Guid id)
+        {
+            store.TryRemove((pluginGuid, id), out _);
+        }
+
+        private T Read<T>(Guid pluginGuid, Guid id, DataContractResolver resolver)
+        {
+            return store.TryGetValue((pluginGuid, id), out byte[] data)
+                ? DataContractSerializer.Deserialize<T>(new MemoryStream(data), resolver)
+                : default(T);
         }
     }
 
