@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Runtime.Serialization;
 using System.Xml;
-using Maps.Plugins.Manager;
+using Maps.Plugins.Interfaces;
 using Rendario.Applications.Perseus.HolderManager;
 
 namespace Maps.Plugins.Manager.Tests
@@ -56,6 +56,20 @@ namespace Maps.Plugins.Manager.Tests
         }
     }
 
+    public class TestHolderProvider : PluginHolderProvider<TestHolderDefinition>
+    {
+        public TestHolderProvider(IPluginDescriptor descriptor, string holderDefinitionFolder)
+        {
+            pluginDescriptor = descriptor;
+            holderDefinitionFolderPath = holderDefinitionFolder;
+        }
+
+        protected override IHolderDefinition LoadHolderDefinition(string holderDefinitionPath)
+        {
+            return new TestHolderDefinition(holderDefinitionPath);
+        }
+    }
+
     /// <summary>
     /// Writes a holder definition with two fiducials, and their image files, into a folder.
     /// </summary>
@@ -70,6 +84,7 @@ namespace Maps.Plugins.Manager.Tests
         public HolderFile(string folder)
         {
             Folder = folder;
+            Directory.CreateDirectory(folder);
             File.WriteAllBytes(Path.Combine(folder, "refA.png"), new byte[] { 1 });
             File.WriteAllBytes(Path.Combine(folder, "guideA.png"), new byte[] { 2 });
             // Fiducial B's image stands in its fiducial's folder, where the reader falls back to.
