@@ -1,4 +1,4 @@
-// Stand-in for the MAPS application: its layers, each settable property raising PropertyChanged when it changes.
+// Stand-in for the MAPS application: its layers, each property raising PropertyChanged when it changes.
 using System;
 using System.Collections.Concurrent;
 using System.ComponentModel;
@@ -15,13 +15,13 @@ namespace MapsHost
         public event PropertyChangedEventHandler PropertyChanged;
 
         public Guid Guid { get; } = Guid.NewGuid();
-        public bool IsSelected { get; }
-        public bool IsExpanded { get; }
+        public bool IsSelected { get => Get<bool>(); set => Set(value); }
+        public bool IsExpanded { get => Get<bool>(); set => Set(value); }
         public string DisplayName { get => Get<string>(); set => Set(value); }
-        public string ProjectFileSystemPath { get; }
-        public bool HasAcquiredTiles { get; }
+        public string ProjectFileSystemPath { get => Get<string>(); set => Set(value); }
+        public bool HasAcquiredTiles { get => Get<bool>(); set => Set(value); }
         public bool AllTilesAreAcquired { get => Get<bool>(); set => Set(value); }
-        public int Permissions { get; }
+        public int Permissions { get => Get<int>(); set => Set(value); }
         public Position Origin { get => Get<Position>(); set => Set(value); }
 
         protected T Get<T>([CallerMemberName] string propertyName = null)
@@ -76,12 +76,12 @@ namespace MapsHost
         public bool AutoHistogramEqualization { get => Get<bool>(); set => Set(value); }
         public double AcquisitionProgress { get => Get<double>(); set => Set(value); }
         public string MaskShape { get => Get<string>(); set => Set(value); }
-        public Position StagePosition { get; }
-        public Angle LayerRotation { get; }
-        public Length Width { get; }
-        public Length Height { get; }
-        public Length TileVfw { get; }
-        public Length TotalVfw { get; }
+        public Position StagePosition { get => Get<Position>(); set => Set(value); }
+        public Angle LayerRotation { get => Get<Angle>(); set => Set(value); }
+        public Length Width { get => Get<Length>(); set => Set(value); }
+        public Length Height { get => Get<Length>(); set => Set(value); }
+        public Length TileVfw { get => Get<Length>(); set => Set(value); }
+        public Length TotalVfw { get => Get<Length>(); set => Set(value); }
 
         public void StartDrag()
         {
