@@ -291,15 +291,15 @@ namespace Maps.Plugins.Manager
                                 Guid syncId = syncRequest.Key.CollectionIdToUpdate;
                                 Type propType = syncRequest.Key.PropertyCollectionType;
                                 List<string> properties = syncRequest.Value;
-                                var Action = UpdateActionForTypeDictionary[propType];
-                                var otherLayers = GetOtherLayersFromSynGroup(layerChanged, syncId);
+                                var updateAction = UpdateActionForTypeDictionary[propType];
+                                var otherLayers = GetOtherLayersFromSyncGroup(layerChanged, syncId);
                                 bool needsPhysicalSync = false;
                                 double progressInnerIncrement = progressOuterIncrement / properties.Count;
                                 foreach (var property in properties)
                                 {
                                     foreach (var affectee in otherLayers)
                                     {
-                                        Action.Invoke(property, layerChanged, affectee);
+                                        updateAction.Invoke(property, layerChanged, affectee);
                                         if (PhysicalDimensionWhiteList.Contains(property))
                                         {
                                             PhysicalDimensionChanged(affectee);
@@ -325,7 +325,7 @@ namespace Maps.Plugins.Manager
                                 {
                                     ITileLayer layerChanged = syncRequest.TileLayerChanged;
                                     Guid syncId = syncRequest.CollectionIdToUpdate;
-                                    var otherLayers = GetOtherLayersFromSynGroup(layerChanged, syncId);
+                                    var otherLayers = GetOtherLayersFromSyncGroup(layerChanged, syncId);
                                     double progressInnerIncrement = progressOuterIncrement / otherLayers.Count;
                                     foreach (var affectee in otherLayers)
                                     {
@@ -369,9 +369,9 @@ namespace Maps.Plugins.Manager
             return newList;
         }
 
-        private void RemoveLayerFromCollections(ILayer Layer)
+        private void RemoveLayerFromCollections(ILayer layer)
         {
-            if (Layer is ITileLayer tileLayer)
+            if (layer is ITileLayer tileLayer)
             {
                 foreach (var kvp in LayerSyncCollections)
                 {
@@ -389,7 +389,7 @@ namespace Maps.Plugins.Manager
                 UpdateTileLayer(property, source, target);
             }
         }
-        private List<ITileLayer> GetOtherLayersFromSynGroup(ITileLayer layerChanged, Guid collectionId)
+        private List<ITileLayer> GetOtherLayersFromSyncGroup(ITileLayer layerChanged, Guid collectionId)
         {
             var otherLayers = LayerSyncCollections[collectionId].ToList();
             otherLayers.Remove(layerChanged);

@@ -296,14 +296,14 @@ namespace Maps.Plugins.Manager
                 ReferenceImage = new PluginReferenceImageDefinition(refImageNode, FiducialGuid, holderDefinitionFolderPath);
 
                 //Guidance image
-                XmlNode guidImageNode = definitionNode.SelectSingleNode("GuidanceImage");
-                if (guidImageNode == null)
+                XmlNode guidanceImageNode = definitionNode.SelectSingleNode("GuidanceImage");
+                if (guidanceImageNode == null)
                 {
                     GuidanceImage = null;
                 }
                 else
                 {
-                    GuidanceImage = new PluginGuidanceImageDefinition(guidImageNode, FiducialGuid, holderDefinitionFolderPath);
+                    GuidanceImage = new PluginGuidanceImageDefinition(guidanceImageNode, FiducialGuid, holderDefinitionFolderPath);
                 }
             }
             catch (Exception e)
@@ -484,13 +484,13 @@ namespace Maps.Plugins.Manager
 
 
                 //Matching threshold
-                XmlNode treshNode = definitionNode.SelectSingleNode("Threshold");
+                XmlNode thresholdNode = definitionNode.SelectSingleNode("Threshold");
                 MatchingThreshold = null;
-                if (treshNode != null)
+                if (thresholdNode != null)
                 {
                     try
                     {
-                        MatchingThreshold = (Nullable<double>)DefinitionUtils.ReadDouble(treshNode);
+                        MatchingThreshold = (Nullable<double>)DefinitionUtils.ReadDouble(thresholdNode);
                         if (MatchingThreshold.Value < 0.0 || MatchingThreshold.Value > 1.0)
                         {
                             throw new Exception();

@@ -94,20 +94,20 @@ namespace Maps.Plugins.Manager
                 //Guidance image
                 if (fiducial.GuidanceImage != null)
                 {
-                    var guidImageDef = fiducial.GuidanceImage as PluginGuidanceImageDefinition;
-                    string newfilename = "GuidanceImage" + Path.GetExtension(guidImageDef.FilePath);
+                    var guidanceImageDef = fiducial.GuidanceImage as PluginGuidanceImageDefinition;
+                    string newfilename = "GuidanceImage" + Path.GetExtension(guidanceImageDef.FilePath);
                     string destination = Path.Combine(targetDirectory, newfilename);
                     File.Copy(fiducial.GuidanceImage.FilePath, destination, true);
-                    guidImageDef.FilePath = destination;
+                    guidanceImageDef.FilePath = destination;
                 }
             }
 
             //Try copying the original xml holder definition file to the fiducial.
 
-            var plHolderdef = holderDefinition as IPluginHolderDefinition;
-            if (plHolderdef != null && !string.IsNullOrEmpty(plHolderdef.OriginalDefinitionXmlFilePath))
+            var pluginHolderDefinition = holderDefinition as IPluginHolderDefinition;
+            if (pluginHolderDefinition != null && !string.IsNullOrEmpty(pluginHolderDefinition.OriginalDefinitionXmlFilePath))
             {
-                File.Copy(plHolderdef.OriginalDefinitionXmlFilePath, Path.Combine(projectHolderDefinitionPath, Path.GetFileName(plHolderdef.OriginalDefinitionXmlFilePath)), true);
+                File.Copy(pluginHolderDefinition.OriginalDefinitionXmlFilePath, Path.Combine(projectHolderDefinitionPath, Path.GetFileName(pluginHolderDefinition.OriginalDefinitionXmlFilePath)), true);
             }
             using (Stream stream = GetStream(storageFile, FileMode.Create))
             {      
@@ -192,11 +192,11 @@ namespace Maps.Plugins.Manager
                     }
 
                     //Guidance image
-                    var guidImageDef = fiducial.GuidanceImage as PluginGuidanceImageDefinition;
-                    if (guidImageDef != null)
+                    var guidanceImageDef = fiducial.GuidanceImage as PluginGuidanceImageDefinition;
+                    if (guidanceImageDef != null)
                     {
-                        string filename = Path.GetFileName(guidImageDef.FilePath);
-                        guidImageDef.FilePath = Path.Combine(projectPath, filename);
+                        string filename = Path.GetFileName(guidanceImageDef.FilePath);
+                        guidanceImageDef.FilePath = Path.Combine(projectPath, filename);
                     }
                 }
             }

@@ -30,18 +30,18 @@ namespace Maps.Plugins.Manager
                 if (!cache.Keys.Contains(desiredLayer))
                 {
                     // Can we find the data in the project manager?
-                    var tmp = configProvider.GetLayerData<T>(pluginGuid, desiredLayer);
-                    if (tmp == null)
+                    var data = configProvider.GetLayerData<T>(pluginGuid, desiredLayer);
+                    if (data == null)
                     {
                         // Should we create it?
                         if (createIfNotExist)
                         {
-                            tmp = new T();
+                            data = new T();
                             lock (saveQueue)
                             {
                                 if (!saveQueue.Keys.Contains(desiredLayer))
                                 {
-                                    saveQueue.Add(desiredLayer, tmp);
+                                    saveQueue.Add(desiredLayer, data);
                                 }
                             }
                         }
@@ -50,7 +50,7 @@ namespace Maps.Plugins.Manager
                             return null;
                         }
                     }
-                    cache.Add(desiredLayer, tmp);
+                    cache.Add(desiredLayer, data);
                     HandleCreatedParameters(desiredLayer);
                 }
                 return cache[desiredLayer];
