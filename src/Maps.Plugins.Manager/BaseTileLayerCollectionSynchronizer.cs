@@ -222,10 +222,7 @@ namespace Maps.Plugins.Manager
                                                                                         && existingKey.PropertyCollectionType == newKey.PropertyCollectionType);
                     if (exists != null)
                     {
-                        var realKey = propertyUpdateQueue.Keys.First(existingKey => existingKey.CollectionIdToUpdate == newKey.CollectionIdToUpdate
-                                                                                    && existingKey.TileLayerChanged.Guid == newKey.TileLayerChanged.Guid
-                                                                                    && existingKey.PropertyCollectionType == newKey.PropertyCollectionType);
-                        var list = propertyUpdateQueue[realKey];
+                        var list = propertyUpdateQueue[exists];
                         if (!list.Contains(propertyName))
                         {
                             list.Add(propertyName);

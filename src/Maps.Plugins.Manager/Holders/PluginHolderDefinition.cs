@@ -490,7 +490,7 @@ namespace Maps.Plugins.Manager
                 {
                     try
                     {
-                        MatchingThreshold = (Nullable<double>)DefinitionUtils.ReadDouble(thresholdNode);
+                        MatchingThreshold = DefinitionUtils.ReadDouble(thresholdNode);
                         if (MatchingThreshold.Value < 0.0 || MatchingThreshold.Value > 1.0)
                         {
                             throw new Exception();

@@ -85,7 +85,7 @@ namespace Maps.Plugins.Manager
                 var refImageDef = fiducial.ReferenceImage as PluginReferenceImageDefinition;
                 if (refImageDef != null)
                 {
-                    string newfilename = "ReferenceImage" + Path.GetExtension(refImageDef.FilePath);
+                    string newfilename = PluginReferenceImageDefinition.FiducialReferenceImageName + Path.GetExtension(refImageDef.FilePath);
                     string destination = Path.Combine(targetDirectory, newfilename);
                     File.Copy(fiducial.ReferenceImage.FilePath, destination, true);
                     refImageDef.FilePath = destination;
@@ -95,7 +95,7 @@ namespace Maps.Plugins.Manager
                 if (fiducial.GuidanceImage != null)
                 {
                     var guidanceImageDef = fiducial.GuidanceImage as PluginGuidanceImageDefinition;
-                    string newfilename = "GuidanceImage" + Path.GetExtension(guidanceImageDef.FilePath);
+                    string newfilename = PluginGuidanceImageDefinition.FiducialGuidanceImageName + Path.GetExtension(guidanceImageDef.FilePath);
                     string destination = Path.Combine(targetDirectory, newfilename);
                     File.Copy(fiducial.GuidanceImage.FilePath, destination, true);
                     guidanceImageDef.FilePath = destination;
@@ -172,7 +172,7 @@ namespace Maps.Plugins.Manager
 
                 if (stream != null)
                 {
-                    holderDefinition = (IHolderDefinition)DataContractSerializer.Deserialize<T>(stream); 
+                    holderDefinition = DataContractSerializer.Deserialize<T>(stream); 
                 }
             }
 
@@ -207,7 +207,7 @@ namespace Maps.Plugins.Manager
 
         protected IHolderDefinition LoadHolderDefinition(Stream stream)
         {
-            return (IHolderDefinition)DataContractSerializer.Deserialize<T>(stream);
+            return DataContractSerializer.Deserialize<T>(stream);
         }
 
         protected void SaveHolderDefinition(IHolderDefinition holderDefinition, Stream stream)

@@ -38,7 +38,7 @@ namespace Maps.Plugins.Manager
             T job = configurationProvider.GetProjectData<T>(PluginGuid, jobGuid);
             if (job != null)
             {
-                return (IJob)InitializeJob(job);
+                return InitializeJob(job);
             }
 
             return null;
